@@ -204,7 +204,7 @@ public sealed class FrtChecklist
                     Q("cal_exp").Caption = "Does the TRP in ZPACK include the packaging 12NC?";
                     Reset("cal_exp"); Show(true, "cal_exp");
                 }
-                else { if (!answer) Reset("cal_exp"); if (Mode == "LIGHT") Show(false, "cal_exp"); else RefreshNoTrp(); }
+                else { if (!answer && Mode == "LIGHT") Reset("cal_exp"); if (Mode == "LIGHT") Show(false, "cal_exp"); else RefreshNoTrp(); }
                 break;
             case "incomplete":
                 if (Mode == "FULL" && V("trp") == false) ResetNoTrpAfter(key); else { State("component_12nc", null); Reset("component_12nc"); }
@@ -404,7 +404,7 @@ public sealed class FrtChecklist
         if (EntryKey == "YNY") return Result("Light inspection result", "Out-of-scope non-reticle with a valid MN.", "Light inspection completed", "Attach the existing MN to the box", "0005", "DEFA");
         if (Yes("u3_rework") && Yes("cert_exp") && Material.Equals("SERV.659.54671", StringComparison.OrdinalIgnoreCase) && V("damaged") == false && V("incomplete") == false && V("packaging") == false && V("MN") == false) return new("GMLD", "GMLD requires rework and certification.", "Inspection completed", "", "0005", "", "", false, true);
         if (Mode == "FULL" && Yes("damaged")) return Standard(Yes("damage_12nc") ? "TFLJ" : "0005", "The tool has a damaged component!", Yes("MN") ? "Update the MN. Mention the damaged component and any other issues.\r\nAttach MN to the box." : "Create an MN. Mention the damaged component and any other issues.\r\nAttach MN to the box.");
-        if (Q("").Displayed && PackagingIssues.Any(Yes) && !Yes("u3_rework") && !Yes("mentioned")) return PackagingResult();
+        if (Q("pkg_ok").Displayed && PackagingIssues.Any(Yes) && !Yes("u3_rework") && !Yes("mentioned")) return PackagingResult();
         if (Yes("MN"))
         {
             ChecklistResult result;
@@ -469,7 +469,7 @@ public sealed class FrtChecklist
     }
     void ValidatePackaging()
     {
-        if (!Q("").Displayed || Yes("pkg_ok") || PackagingIssues.Any(Yes)) return;
+        if (!Q("pkg_ok").Displayed || Yes("pkg_ok") || PackagingIssues.Any(Yes)) return;
         foreach (var key in PackagingKeys.Where(IsPackagingOption)) Q(key).Invalid = true;
         throw new ChecklistIncompleteException("Select the condition of the required packaging.");
     }

@@ -266,6 +266,7 @@ public static class InspectionValidation
         return errors;
     }
 }
+public enum WorkspacePage { Menu, ManualFrt }
 public sealed class InspectionWorkspace(ReferenceCatalog catalog, TimeProvider? clock = null)
 {
     public WorkspacePage Page { get; private set; }

@@ -1,5 +1,7 @@
 namespace MitaVio.Core;
 
+public enum MnCompletionResult { Completed, SaveCancelled, PrintDidNotStart }
+
 /// Saves the attachment first, then records SAP, then prints.
 public static class MnCompletion
 {

@@ -1,4 +1,5 @@
 namespace MitaVio.Core;
+public interface IReferenceCatalogReader { ReferenceCatalog Read(); }
 public sealed record ReferenceCatalog(IReadOnlyList<string> Inspectors,IReadOnlyList<string> Plants,IReadOnlyList<string> Slocs,IReadOnlyList<string>? VendorPlants=null,IReadOnlyList<string>? ToolkitPlants=null,IReadOnlyList<string>? MaintenancePlants=null,IReadOnlyList<string>? VendorSlocs=null,IReadOnlyList<string>? ToolkitSlocs=null,string? DefaultInspector=null) {
   /// <summary>
   /// Only the three required lists are set, so every override stays null and ForWorkspace returns

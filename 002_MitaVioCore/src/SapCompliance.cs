@@ -92,6 +92,8 @@ public static class SapReticleRouting
     }
 }
 
+public enum ReticleDateState { Unknown, Due, Valid }
+
 /// <summary>User-supplied answers for DRAVARIO 2026.1-v2 stock 1 before a SAP lookup. SyriTor deliberately does not infer these dates.</summary>
 public sealed record ManualReticleAnswers(bool HasMn,ReticleDateState Calibration=ReticleDateState.Unknown,ReticleDateState Certification=ReticleDateState.Unknown,ReticleDateState Control=ReticleDateState.Unknown,ReticleDateState Nen=ReticleDateState.Unknown)
 {

@@ -145,3 +145,25 @@ public sealed class VendorChecklist
     /// </summary>
     internal static VendorResult MnResult(string heading,string sloc,string issue="Close the MN. Create another MN")=>new(heading,issue+"\nSloc: "+sloc,sloc,true,true,true,false,false,VendorSeverity.Critical);
 }
+
+public enum VendorSeverity { Information, Warning, Critical }
+
+/// <summary>One TRP question and the physical-TRP answer it is asked under (null until that question is answered).</summary>
+public sealed record VendorPrompt(string Question,bool? PhysicalTrp)
+{
+    public static VendorPrompt ForTrp(string question,bool? physicalTrp)=>new(question,physicalTrp);
+}
+
+/// <summary>Stored vendor checklist: the answers in Answers order as Y, N or U (not answered), then ";" and the PRR choice, e.g. "NNYNNNNNNY;OK".</summary>
+public static class VendorSnapshot
+{
+    public static VendorChecklist Decode(string snapshot)
+    {
+        var checklist=new VendorChecklist();var keys=checklist.Answers.Keys.ToArray();var parts=snapshot.Split(';');
+        if(parts.Length!=2||parts[0].Length!=keys.Length||parts[0].Any(c=>c is not('Y' or 'N' or 'U'))||parts[1] is not("" or "OK" or "NOK" or "NFF"))throw new InvalidOperationException("Unrecognized vendor checklist snapshot.");
+        // Answers are replayed through Choose so the document rows follow the same rules as live input.
+        for(var i=0;i<keys.Length;i++)if(parts[0][i]!='U')checklist.Choose(keys[i],parts[0][i]=='Y');
+        if(parts[1].Length>0)checklist.ChoosePrr(parts[1]);
+        return checklist;
+    }
+}

@@ -275,7 +275,7 @@ public sealed class InspectionWorkspace(ReferenceCatalog catalog, TimeProvider? 
     {
         // The default inspector is used first, then the first catalog inspector, then an empty
         // name. An already open session is reused.
-        Session ??= new(catalog.DefaultInspector ?? catalog.Inspectors.FirstOrDefault() ?? "", clock);
+        Session ??= new(catalog.DefaultInspector is { Length: > 0 } inspector ? inspector : catalog.Inspectors.FirstOrDefault() ?? "", clock);
         Page = WorkspacePage.ManualFrt;
         return Session;
     }

@@ -34,7 +34,7 @@ public sealed class OleDbCommand(string sql, OleDbConnection connection, OleDbTr
     public object? ExecuteScalar()
     {
         using var reader = ExecuteReader();
-        return reader.Read() ? reader[0] is DBNull ? null : reader[0] : null;
+        return reader.Read() ? reader[0] : null;
     }
     public OleDbDataReader ExecuteReader() { var command = Prepare(); return new(command, OleDbException.Run(command.ExecuteReader)); }
     public void Dispose() { }

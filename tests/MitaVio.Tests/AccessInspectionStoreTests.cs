@@ -19,7 +19,8 @@ public class AccessInspectionStoreTests : AccessTests
         var stale = session.Draft();
         session.Notes = "second save";
         session.DraftRevision = Store.SaveDraft(session.Draft());
-        Assert.Equal((2, "second save", session.Checklist!.Snapshot()), (Store.ReloadDraft(session.SessionId)!.Revision, Store.ReloadDraft(session.SessionId)!.Notes, InspectionSession.Restore(Store.ReloadDraft(session.SessionId)!).Checklist!.Snapshot()));
+        var reloaded = Store.ReloadDraft(session.SessionId)!;
+        Assert.Equal((2, "second save", session.Checklist!.Snapshot()), (reloaded.Revision, reloaded.Notes, InspectionSession.Restore(reloaded).Checklist!.Snapshot()));
         Assert.StartsWith("This draft changed in another window.", Refusal(() => Store.SaveDraft(stale)));
         Assert.Equal(("Draft", "D008"), (Store.History(Frt).Single().Tag, Store.History(Frt).Single().Sloc));
 

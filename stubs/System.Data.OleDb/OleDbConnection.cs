@@ -2,6 +2,7 @@
 // transactions, schema tables and errors, with only the members that MitaVio.Access calls.
 using System.Data.Common;
 using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
 using Microsoft.Data.Sqlite;
 
 namespace System.Data.OleDb;
@@ -19,10 +20,9 @@ public static class OleDbSchemaGuid
 
 public sealed class OleDbConnectionStringBuilder : DbConnectionStringBuilder
 {
-    public string Provider { get => Text("Provider"); set => this["Provider"] = value; }
-    public string DataSource { get => Text("Data Source"); set => this["Data Source"] = value; }
-    public bool PersistSecurityInfo { get => Text("Persist Security Info").Equals("True", StringComparison.OrdinalIgnoreCase); set => this["Persist Security Info"] = value; }
-    string Text(string key) => TryGetValue(key, out var value) ? Convert.ToString(value) ?? "" : "";
+    public string Provider { set => this["Provider"] = value; }
+    public string DataSource { get => TryGetValue("Data Source", out var value) ? Convert.ToString(value) ?? "" : ""; set => this["Data Source"] = value; }
+    public bool PersistSecurityInfo { set => this["Persist Security Info"] = value; }
 }
 
 public sealed class OleDbError(int nativeError, string message)
@@ -94,7 +94,7 @@ public sealed class OleDbConnection(string connectionString) : IDisposable
     {
         var table = new DataTable();
         string? Restriction(int index) => restrictions is { } r && r.Length > index ? r[index] as string : null;
-        var tables = Query("SELECT [name] FROM sqlite_master WHERE [type]='table' AND [name] NOT LIKE 'sqlite%' AND (@p0 IS NULL OR [name]=@p0 COLLATE NOCASE)", Restriction(2)).Select(row => (string)row[0]!).ToList();
+        var tables = Query("SELECT [name] FROM sqlite_master WHERE [type]='table' AND [name] NOT LIKE 'sqlite%' AND (? IS NULL OR [name]=? COLLATE NOCASE)", Restriction(2), Restriction(2)).Select(row => (string)row[0]).ToList();
         if (schema == OleDbSchemaGuid.Tables)
         {
             Add(table, ("TABLE_NAME", typeof(string)), ("TABLE_TYPE", typeof(string)));
@@ -102,23 +102,23 @@ public sealed class OleDbConnection(string connectionString) : IDisposable
         }
         else if (schema == OleDbSchemaGuid.Columns || schema == OleDbSchemaGuid.Primary_Keys)
         {
-            Add(table, ("TABLE_NAME", typeof(string)), ("COLUMN_NAME", typeof(string)), ("ORDINAL_POSITION", typeof(long)), ("DATA_TYPE", typeof(int)), ("CHARACTER_MAXIMUM_LENGTH", typeof(long)), ("IS_NULLABLE", typeof(bool)));
+            Add(table, ("TABLE_NAME", typeof(string)), ("COLUMN_NAME", typeof(string)), ("ORDINAL_POSITION", typeof(int)), ("DATA_TYPE", typeof(int)), ("CHARACTER_MAXIMUM_LENGTH", typeof(long)), ("IS_NULLABLE", typeof(bool)));
             foreach (var name in tables)
-                foreach (var column in Query("SELECT [cid],[name],[type],[notnull],[pk] FROM pragma_table_info(@p0)", name))
+                foreach (var column in Query("SELECT [cid],[name],[type],[notnull],[pk] FROM pragma_table_info(?)", name))
                 {
-                    var type = (string)column[2]!; var key = (long)column[4]! > 0;
-                    var size = System.Text.RegularExpressions.Regex.Match(type, @"^TEXT\s*\((\d+)\)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                    var type = (string)column[2]; var key = (int)column[4] > 0;
+                    var size = Regex.Match(type, @"^TEXT\s*\((\d+)\)", RegexOptions.IgnoreCase);
                     if (schema == OleDbSchemaGuid.Columns || key)
-                        table.Rows.Add(name, column[1], (long)column[0]! + 1, (int)TypeCode(type), size.Success ? long.Parse(size.Groups[1].Value) : DBNull.Value, (long)column[3]! == 0 && !key);
+                        table.Rows.Add(name, column[1], (int)column[0] + 1, (int)TypeCode(type), size.Success ? long.Parse(size.Groups[1].Value) : DBNull.Value, (int)column[3] == 0 && !key);
                 }
         }
         else if (schema == OleDbSchemaGuid.Indexes)
         {
-            Add(table, ("TABLE_NAME", typeof(string)), ("INDEX_NAME", typeof(string)), ("COLUMN_NAME", typeof(string)), ("ORDINAL_POSITION", typeof(long)), ("UNIQUE", typeof(bool)));
+            Add(table, ("TABLE_NAME", typeof(string)), ("INDEX_NAME", typeof(string)), ("COLUMN_NAME", typeof(string)), ("ORDINAL_POSITION", typeof(int)), ("UNIQUE", typeof(bool)));
             foreach (var name in tables)
-                foreach (var index in Query("SELECT [name],[unique] FROM pragma_index_list(@p0)", name))
-                    foreach (var column in Query("SELECT [seqno],[name] FROM pragma_index_info(@p0)", index[0]))
-                        table.Rows.Add(name, index[0], column[1], (long)column[0]! + 1, (long)index[1]! == 1);
+                foreach (var index in Query("SELECT [name],[unique] FROM pragma_index_list(?)", name))
+                    foreach (var column in Query("SELECT [seqno],[name] FROM pragma_index_info(?)", index[0]))
+                        table.Rows.Add(name, index[0], column[1], (int)column[0] + 1, (int)index[1] == 1);
         }
         else throw new ArgumentException("Unsupported schema.", nameof(schema));
         return table;
@@ -140,18 +140,14 @@ public sealed class OleDbConnection(string connectionString) : IDisposable
 
     static void Add(DataTable table, params (string Name, Type Type)[] columns) { foreach (var (name, type) in columns) table.Columns.Add(name, type); }
 
-    List<object?[]> Query(string sql, object? value)
+    List<object[]> Query(string sql, params object?[] values)
     {
-        using var command = Inner.CreateCommand();
-        command.CommandText = sql; command.Transaction = Transaction?.Inner;
-        command.Parameters.AddWithValue("@p0", value ?? DBNull.Value);
-        return OleDbException.Run(() =>
-        {
-            using var reader = command.ExecuteReader();
-            var rows = new List<object?[]>();
-            while (reader.Read()) { var row = new object?[reader.FieldCount]; reader.GetValues(row!); rows.Add(row); }
-            return rows;
-        });
+        using var command = new OleDbCommand(sql, this);
+        foreach (var value in values) command.Parameters.AddWithValue("?", value);
+        using var reader = command.ExecuteReader();
+        var rows = new List<object[]>();
+        while (reader.Read()) rows.Add(Enumerable.Range(0, reader.FieldCount).Select(reader.GetValue).ToArray());
+        return rows;
     }
 
     public void Dispose() { Transaction?.Dispose(); Inner.Dispose(); }

@@ -4,7 +4,7 @@ public sealed class DraftStateTests : IDisposable
 {
     readonly string folder = Directory.CreateTempSubdirectory().FullName;
     static readonly SapIdentity Identity = new("1", "P01", "100", "me");
-    static readonly SapFrtData Tool = new(Identity, "", "51234567", "SERV.123.45678", "000123", "NL10", "", "", [], [], "", null);
+    static readonly SapFrtData Tool = SapComplianceTests.Sap(null) with { Serial = "000123" };
     static readonly AutoMnRequest Request = new("Damaged", "The tool is damaged.");
     public void Dispose() => Directory.Delete(folder, true);
 

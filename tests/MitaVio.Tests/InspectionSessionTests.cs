@@ -57,7 +57,7 @@ public class InspectionSessionTests
         Assert.Contains("Complete the reticle MN and date questions before posting.", InspectionValidation.BeforePost(session, ReferenceCatalog.Demo));
         session.SetManualReticle(new(false, Certification: ReticleDateState.Due), "0005");
         Assert.Equal(("TCER", true), (session.Sloc, session.HasDefaultRoute));
-        session.Sap = new(new("1", "P01", "100", "me"), "", "51234567", "SERV.123.45678", "SN-1", "NL10", "", "", [], [], "", null);
+        session.Sap = SapComplianceTests.Sap(null);
         Assert.Throws<InvalidOperationException>(() => session.SetManualReticle(new(true)));
     }
 
@@ -70,7 +70,7 @@ public class InspectionSessionTests
         Fill(session); session.DeliveryNumber = "59999999999"; session.Notes = new string('x', 256);
         Assert.Equal(["Select a valid Inspector.", "Delivery Number must be numeric to save it in the backend.", "Complete the checklist for this inspection before posting.", "Sloc is still empty!", "Notes must not exceed 255 characters."],
             InspectionValidation.BeforePost(session, ReferenceCatalog.Demo));
-        session.Sap = new(new("1", "P01", "100", "me"), "", "51234567", "SERV.999.99999", "SN-1", "NL10", "", "", [], [], "", null, new("NL10", "0003", "311", DateTime.Today));
+        session.Sap = SapComplianceTests.Sap(null) with { Material = "SERV.999.99999", SourceBooking = new("NL10", "0003", "311", DateTime.Today) };
         Assert.Equal(2, InspectionValidation.BeforeChecklist(session, ReferenceCatalog.Demo).Count(e => e.Contains("can the tool again")));
 
         var draft = Fill(new InspectionSession("Demo Inspector", clock)).Draft() with { Workspace = "Vendor returns", DeliveryNumber = "712", Material = "SERV.12.45678", Sloc = "0003" };

@@ -2,7 +2,7 @@ namespace MitaVio.Tests;
 
 public class SapComplianceTests
 {
-    static SapFrtData Sap(SapNotification? notification, params (string, string)[] statuses) =>
+    internal static SapFrtData Sap(SapNotification? notification, params (string, string)[] statuses) =>
         new(new("1", "P01", "100", "me"), "", "51234567", "SERV.123.45678", "SN-1", "NL10", "", "", statuses.ToDictionary(s => s.Item1, s => s.Item2), [], "", notification);
 
     [Fact]

@@ -103,9 +103,10 @@ public sealed class PrototypeDatabase
         }
         finally
         {
-            // Best-effort cleanup of the throwaway schema database. A file still held open, or a
-            // locked directory, is left behind rather than hiding the setup outcome or exception.
-            try { File.Delete(empty.FilePath); Directory.Delete(empty.DirectoryPath); }
+            // Best-effort cleanup of the throwaway schema database. The pool is released first so
+            // no pooled connection holds the file; a file still held open, or a locked directory,
+            // is left behind rather than hiding the setup outcome or exception.
+            try { OleDbConnection.ReleaseObjectPool(); File.Delete(empty.FilePath); Directory.Delete(empty.DirectoryPath); }
             catch (IOException) { }
             catch (UnauthorizedAccessException) { }
         }

@@ -163,9 +163,9 @@ public static string FormatElapsed(TimeSpan elapsed) { elapsed = elapsed < TimeS
         if (name is nameof(DeliveryNumber) or nameof(Material) or nameof(SerialNumber) or nameof(Plant))
         {
             ManualReticle = null;
-            // A delivery change keeps the default route, because the route depends only on
-            // material and plant.
-            if (name is nameof(Material) or nameof(Plant) or nameof(SerialNumber)) ApplyDefaultRoute(null);
+            // A delivery or serial change keeps the default route, because the route depends only
+            // on material and plant.
+            if (name is nameof(Material) or nameof(Plant)) ApplyDefaultRoute(null);
             Checklist = null;
             InvalidateResult();
             // InvalidateResult cleared the booking Sloc, so a surviving route's Sloc is put back

@@ -57,7 +57,7 @@ public static class SapPresentation
         // error and "NO VALID MN" is ok.
         if (notification&&value=="NO VALID MN") return "ok";
         if (notification&&value.StartsWith("VALID - ",StringComparison.Ordinal)) return "error";
-        if (value is "" or "UNAVAILABLE" or "NOT CHECKED" or "CHECK FAILED") return "unknown";
+        if (value is "" or "UNAVAILABLE" or "NOT CHECKED" or "CHECK FAILED" || value.StartsWith("UNAVAILABLE |",StringComparison.Ordinal)) return "unknown";
         // INVALID and NOT AVAILABLE are tested before VALID and AVAILABLE, which they contain as
         // substrings. Otherwise they would read as ok.
         if (new[]{"NO VALID MN","INVALID","NOT AVAILABLE","EXPIRED","NEEDS REWORK"}.Any(value.Contains)) return "error";

@@ -41,7 +41,7 @@ public sealed class ToolkitInspection : INotifyPropertyChanged
     /// empty.
     /// </summary>
     public bool HasInput => new[] {delivery, serial, receiving, maintenance, sloc, notes}.Any(s => s.Length > 0);
-    public bool CanSaveDraft => new[] {delivery, material, serial}.Any(s => s.Length > 0);
+    public bool CanSaveDraft => new[] {delivery, serial}.Any(s => s.Length > 0) || material is not ("" or "4022.502.8");
 
     /// <summary>
     /// The checklist goes through a JSON round trip so the draft holds its own copy, not shared

@@ -19,14 +19,14 @@ public sealed class VendorChecklist
     public bool DocumentButtonsReset{get;private set;}
 
     /// <summary>
-    /// OK and NOK clear each other, but NFF only sets Nff and leaves Ok/Nok as they were. Finish
-    /// checks Nff before Ok, so NFF wins.
+    /// OK and NOK clear each other and NFF, but NFF only sets Nff and leaves Ok/Nok as they were.
+    /// Finish checks Nff before Ok, so NFF wins while it is the chosen PRR.
     /// </summary>
     public void ChoosePrr(string value)
     {
         switch(value){
-            case "OK":Ok=true;Nok=false;break;
-            case "NOK":Ok=false;Nok=true;break;
+            case "OK":Ok=true;Nok=false;Nff=false;break;
+            case "NOK":Ok=false;Nok=true;Nff=false;break;
             case "NFF":Nff=true;break;
             default:throw new ArgumentException("Choose OK, NOK or NFF.");
         }
@@ -99,7 +99,7 @@ public sealed class VendorChecklist
         // Records the PRR answer into Ok as a side effect. It is called only after a
         // damage/missing/package finding or no-information outcome.
         bool Prr(){var value=Yes("Does PRR indicate OK?");Ok=value;return value;}
-        DocumentsVisible=false;
+        DocumentsVisible=available&&(Answers["clbr"]==true||Answers["cert"]==true);
         if(available)
         {
             MainQuestionsVisible=true;Answers["zmec_info"]=true;
@@ -108,7 +108,7 @@ public sealed class VendorChecklist
             // partially resets state for the host to redisplay.
             if(match is null){Answers["cleanroom"]=null;SelectedPrr="";DocumentButtonsReset=true;return null;}
             if(match.Value)return new("Continue","Attach the printed TRP to the tool\nContinue the questionnaire.",null,StayOpen:true);
-            MainQuestionsVisible=false;
+            MainQuestionsVisible=DocumentsVisible=false;
             return new("Tool does not match with the TRP","Attach the printed TRP to the tool.\nCreate the MN about the mismatch.\nSlOC: 0005.","0005",true,false,false,false,false,VendorSeverity.Critical);
         }
         // Without a TRP in the system, all previous answers and PRR choices are wiped before the

@@ -51,6 +51,8 @@ public class InspectionSessionTests
         Assert.Empty(InspectionValidation.BeforePost(session, ReferenceCatalog.Demo with { Slocs = ["CR01"] }));
         Assert.Equal("CR01", session.Draft().DefaultSloc);
         session.SerialNumber = "SN-2";
+        Assert.Equal((true, "CR01"), (session.HasDefaultRoute, session.Sloc));
+        session.Material = "SERV.123.45679";
         Assert.Equal((false, ""), (session.HasDefaultRoute, session.Sloc));
 
         session.ApplyDefaultRoute("0005");

@@ -53,7 +53,7 @@ public class SapComplianceTests
     public void PresentationColoursStatusesByMeaning()
     {
         Assert.Equal(["error", "ok", "error", "unknown"], new[] { "Tool is not in scope", "in-scope", "out-of-scope", "" }.Select(SapPresentation.OperationalKind));
-        Assert.Equal(["error", "warning", "ok", "error", "unknown", "error"], new[] { "Invalid", "Due soon | x", "Not required", "Required", "Check failed", "Not available" }.Select(v => SapPresentation.StatusKind(v)));
+        Assert.Equal(["error", "warning", "ok", "error", "unknown", "error", "unknown"], new[] { "Invalid", "Due soon | x", "Not required", "Required", "Check failed", "Not available", "Unavailable | Expires: N/A" }.Select(v => SapPresentation.StatusKind(v)));
         Assert.Equal(("ok", "error"), (SapPresentation.StatusKind("no valid mn", true), SapPresentation.StatusKind("Valid - 123", true)));
     }
 

@@ -33,6 +33,8 @@ public class VendorRulesTests
         Assert.Equal(("3003", null), (VendorSnapshot.Decode("NNYNNNNNNY;OK").Finish(_ => false).Sloc, VendorSnapshot.Decode("NNYNNNNNNY;OK").Finish(_ => true).Sloc));
         var nff = VendorSnapshot.Decode("NNYNNNNNNN;NOK"); nff.ChoosePrr("NFF");
         Assert.True(nff.Finish(_ => false).StayOpen);
+        nff.ChoosePrr("OK");
+        Assert.Equal("0003", nff.Finish(_ => false).Sloc);
         Assert.Equal("DMRP", VendorSnapshot.Decode("NNYNNNNNNN;NOK").Finish(_ => false).Sloc);
         Assert.Equal("D010", VendorSnapshot.Decode("YNYNNNNNNN;NFF").Finish(_ => false).Sloc);
         Assert.Throws<ArgumentException>(() => nff.ChoosePrr("ok"));
@@ -43,7 +45,9 @@ public class VendorRulesTests
     public void TrpQuestionsRouteToolsWithAndWithoutAZpackTrp()
     {
         var checklist = new VendorChecklist();
+        checklist.Choose("cert", true);
         Assert.Equal("Continue", checklist.ChooseTrp(true, _ => true).Heading);
+        Assert.Equal((true, true), (checklist.DocumentsVisible, checklist.MissingAnswers().Contains("doc")));
         var mismatch = checklist.ChooseTrp(true, _ => false);
         Assert.Equal(("0005", VendorSeverity.Critical, false), (mismatch.Sloc, mismatch.Severity, checklist.MainQuestionsVisible));
         Assert.Null(checklist.ChooseTrp(true, _ => null));

@@ -177,7 +177,7 @@ public sealed class MnSection
         {
             // A negative or repeated slot moves to the lowest free slot, and the first photo in
             // list order keeps a contested slot. For example, slots 0, 0, 3 become 0, 1, 3.
-            if (photo.Slot < 0 || !used.Add(photo.Slot)) { int slot = 0; while (used.Contains(slot) || Photos.Any(p => p.Slot == slot)) slot++; photo.Slot = slot; used.Add(slot); }
+            if (photo.Slot < 0 || !used.Add(photo.Slot)) { int slot = 0; while (Photos.Any(p => p.Slot == slot)) slot++; photo.Slot = slot; used.Add(slot); }
         }
         PhotoRows = PhotoRowCount;
     }

@@ -1,6 +1,6 @@
 namespace MitaVio.Tests;
 
-public sealed class DraftStateTests : IDisposable
+public sealed class AutoMnWorkflowTests : IDisposable
 {
     readonly string folder = Directory.CreateTempSubdirectory().FullName;
     static readonly SapIdentity Identity = new("1", "P01", "100", "me");

@@ -29,8 +29,8 @@ public sealed class AutoMnWorkflow
     }
     public static string Fingerprint(InspectionDraft inspection, AutoMnRequest request)
     {
-        var material=new{inspection.SessionId,material=inspection.Material,serial=inspection.SerialNumber,request};
-        string value=JsonSerializer.Serialize(material);
+        var fields=new{inspection.SessionId,material=inspection.Material,serial=inspection.SerialNumber,request};
+        string value=JsonSerializer.Serialize(fields);
         // Includes the attachment bytes, so replacing a PDF under the same path gives a new
         // fingerprint.
         if(request.Attachment.Length>0) value+=Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(request.Attachment)));

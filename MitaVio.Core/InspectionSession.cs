@@ -134,8 +134,8 @@ public sealed class InspectionSession(string initialInspector, TimeProvider? clo
         foreach (var answer in draft.Answers) session.Checklist!.Choose(answer.Key, answer.Answer);
         session.ManualReticle = draft.ManualReticle;
         // Manual answers go back into the checklist only without SAP data and when the reticle
-        // answer is 89, matching what SetManualReticle applied.
-        if (draft.ManualReticle is { } manual && session.Sap is null && (int?)session.Checklist?.Q("reticle").Answer == 89) session.Checklist!.SetManualReticle(manual);
+        // answer is Y, matching what SetManualReticle applied.
+        if (draft.ManualReticle is { } manual && session.Sap is null && session.Checklist?.Q("reticle").Answer == 'Y') session.Checklist!.SetManualReticle(manual);
         session.Result = draft.Result;
         // An override is restored only when it differs from the result's Sloc. Otherwise Sloc
         // keeps following the result.

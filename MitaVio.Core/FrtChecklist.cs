@@ -328,7 +328,7 @@ public sealed class FrtChecklist
     {
         if (Mode != "FULL" || V("trp") is not false) return;
         SetAfterTrp(false); Show(false, "physical_match", "comparison_info"); Show(true, "physical_trp");
-        var physical = V("physical_trp"); if (physical is null) return;
+        if (V("physical_trp") is null) return;
         if (Yes("physical_trp")) { Show(true, "physical_match"); if (!Yes("physical_match")) return; }
         else { Show(true, "comparison_info"); if (!Yes("comparison_info")) return; }
         SetAfterTrp(true);
@@ -414,26 +414,26 @@ public sealed class FrtChecklist
             else result = Styled(Note + "Based on your answers this tool has an MN but no missing component or damaged part. If you cannot identify the issue, please talk to your trainer.\r\nIf you find anything wrong book the tool to 0005\r\nAttach MN to the box.", "The tool has an MN but no damaged/missing part!");
             return result;
         }
-        ChecklistResult result2;
+        ChecklistResult noMnResult;
         if (Yes("u3_rework"))
         {
-            if (Yes("incomplete")) result2 = Standard("0005", "The tool needs to be reworked!", "Create an MN.\r\nMention the missing item in the MN.\r\nAttach the MN to the box.");
-            else if (Yes("damaged")) result2 = Standard("0005", "The tool is damaged and needs to be reworked!", "Create an MN.\r\nMention the damaged item in the MN.\r\nAttach the MN to the box.");
-            else result2 = Standard("0005", "The tool needs to be reworked!", "Creat an MN.\r\nAttach MN to the box.");
+            if (Yes("incomplete")) noMnResult = Standard("0005", "The tool needs to be reworked!", "Create an MN.\r\nMention the missing item in the MN.\r\nAttach the MN to the box.");
+            else if (Yes("damaged")) noMnResult = Standard("0005", "The tool is damaged and needs to be reworked!", "Create an MN.\r\nMention the damaged item in the MN.\r\nAttach the MN to the box.");
+            else noMnResult = Standard("0005", "The tool needs to be reworked!", "Creat an MN.\r\nAttach MN to the box.");
         }
-        else if (Yes("damaged")) result2 = Mode == "LIGHT" ? Standard(Yes("packaging_damage_known") ? "TFLJ" : "D010", "Packaging is missing/damaged!", Yes("packaging_damage_known") ? "Create an MN.\r\nAttach MN to the box." : "Create an MN.\r\nCreate an MN and attach it to the tool.") : Standard(Yes("damage_12nc") ? "TFLJ" : "0005", "The tool is damaged or incomplete!", "Create an MN.\r\nAttach MN to the box.");
-        else if (Yes("incomplete")) result2 = Standard(KnownComponentOrPackaging ? "TFLJ" : "0005", Yes("packaging") ? "Packaging does not match the TRP" : "The tool is incomplete!", "Create an MN.\r\nAttach MN to the box.");
-        else if (Yes("packaging")) result2 = Standard(Yes("package_known") ? "TFLJ" : "D010", "Packaging is missing/damaged!", Yes("package_known") ? "Create an MN.\r\nAttach MN to the box." : "Create an MN.\r\nCreate an MN and attach it to the tool.");
-        else if (Yes("cal_exp") && Yes("cert_exp")) result2 = Result("Tool needs Certification and Calibration", "The tool requires both certification and calibration.", "Certification must be processed first", "No MN required", "TCER", "CERT/CTRL", "Tool that requires both certification and calibration needs to be processed for certification first.");
-        else if (Yes("cal") && Yes("cal_exp") && (Plant.ToUpperInvariant() is "NL10" or "NL05")) result2 = Plant.Equals("NL05", StringComparison.OrdinalIgnoreCase) && Yes("Maintenance") ? Styled(Note + "Send the tool to sloc TCAL\r\nSTATUS: CLBR\r\nPutaway is needed.", "This tool needs to be calibrated.") : Styled(Note + "Send the tool to sloc TCAL\r\nSTATUS: CLBR\r\nNo MN is needed.\r\nMake sure packaging is the right one", "Needs to be calibrated!");
-        else if ((Yes("cert") || Yes("nen")) && (Yes("cert_exp") || Yes("nen_exp")) && Material.Equals("SERV.502.17157", StringComparison.OrdinalIgnoreCase)) result2 = Styled(Note + "Send the tool to sloc 0005   Status: DEFA\r\nSTATUS: CERT/CTRL\r\nUpdate the MN or create a new one with information:\r\n'Tool needs to be certified by BKL.'", "Needs to be certified by BKL!");
-        else if ((Yes("cert") || Yes("nen")) && (Yes("cert_exp") || Yes("nen_exp")) && (Plant.ToUpperInvariant() is "NL10" or "NL05")) result2 = Styled(Note + "Send the tool to sloc TCER\r\n" + (Plant.Equals("NL10", StringComparison.OrdinalIgnoreCase) ? "ZBIN the tool." : "ZBIN the tool") + "\r\nSTATUS: CERT/CTRL", Plant.Equals("NL10", StringComparison.OrdinalIgnoreCase) ? "This tool needs to be certified!" : "Needs to be certified!") with { ShowCertificationPicture = true };
-        else if (Yes("cleanroom") && Yes("hierarchy") || Yes("cg")) result2 = Styled(Note + "Send the tool to sloc 3003\r\nStatus: USAB & CONT", "Inspection result");
-        else if (!string.IsNullOrEmpty(SpecialSloc)) result2 = Styled(Note + "Send the tool to sloc " + SpecialSloc + "!", "Validation Form");
-        else result2 = Result("Inspection completed", "The tool can continue.", "Inspection completed", "No MN required", "0003", "USAB", "Apply the QC label before putaway");
+        else if (Yes("damaged")) noMnResult = Mode == "LIGHT" ? Standard(Yes("packaging_damage_known") ? "TFLJ" : "D010", "Packaging is missing/damaged!", Yes("packaging_damage_known") ? "Create an MN.\r\nAttach MN to the box." : "Create an MN.\r\nCreate an MN and attach it to the tool.") : Standard(Yes("damage_12nc") ? "TFLJ" : "0005", "The tool is damaged or incomplete!", "Create an MN.\r\nAttach MN to the box.");
+        else if (Yes("incomplete")) noMnResult = Standard(KnownComponentOrPackaging ? "TFLJ" : "0005", Yes("packaging") ? "Packaging does not match the TRP" : "The tool is incomplete!", "Create an MN.\r\nAttach MN to the box.");
+        else if (Yes("packaging")) noMnResult = Standard(Yes("package_known") ? "TFLJ" : "D010", "Packaging is missing/damaged!", Yes("package_known") ? "Create an MN.\r\nAttach MN to the box." : "Create an MN.\r\nCreate an MN and attach it to the tool.");
+        else if (Yes("cal_exp") && Yes("cert_exp")) noMnResult = Result("Tool needs Certification and Calibration", "The tool requires both certification and calibration.", "Certification must be processed first", "No MN required", "TCER", "CERT/CTRL", "Tool that requires both certification and calibration needs to be processed for certification first.");
+        else if (Yes("cal") && Yes("cal_exp") && (Plant.ToUpperInvariant() is "NL10" or "NL05")) noMnResult = Plant.Equals("NL05", StringComparison.OrdinalIgnoreCase) && Yes("Maintenance") ? Styled(Note + "Send the tool to sloc TCAL\r\nSTATUS: CLBR\r\nPutaway is needed.", "This tool needs to be calibrated.") : Styled(Note + "Send the tool to sloc TCAL\r\nSTATUS: CLBR\r\nNo MN is needed.\r\nMake sure packaging is the right one", "Needs to be calibrated!");
+        else if ((Yes("cert") || Yes("nen")) && (Yes("cert_exp") || Yes("nen_exp")) && Material.Equals("SERV.502.17157", StringComparison.OrdinalIgnoreCase)) noMnResult = Styled(Note + "Send the tool to sloc 0005   Status: DEFA\r\nSTATUS: CERT/CTRL\r\nUpdate the MN or create a new one with information:\r\n'Tool needs to be certified by BKL.'", "Needs to be certified by BKL!");
+        else if ((Yes("cert") || Yes("nen")) && (Yes("cert_exp") || Yes("nen_exp")) && (Plant.ToUpperInvariant() is "NL10" or "NL05")) noMnResult = Styled(Note + "Send the tool to sloc TCER\r\n" + (Plant.Equals("NL10", StringComparison.OrdinalIgnoreCase) ? "ZBIN the tool." : "ZBIN the tool") + "\r\nSTATUS: CERT/CTRL", Plant.Equals("NL10", StringComparison.OrdinalIgnoreCase) ? "This tool needs to be certified!" : "Needs to be certified!") with { ShowCertificationPicture = true };
+        else if (Yes("cleanroom") && Yes("hierarchy") || Yes("cg")) noMnResult = Styled(Note + "Send the tool to sloc 3003\r\nStatus: USAB & CONT", "Inspection result");
+        else if (!string.IsNullOrEmpty(SpecialSloc)) noMnResult = Styled(Note + "Send the tool to sloc " + SpecialSloc + "!", "Validation Form");
+        else noMnResult = Result("Inspection completed", "The tool can continue.", "Inspection completed", "No MN required", "0003", "USAB", "Apply the QC label before putaway");
         // A tool inspected without a TRP in ZPACK is not a pure book-directly case.
-        if (result2.Sloc == "0003" && Mode == "FULL" && V("trp") == false && (Yes("physical_trp") && Yes("physical_match") || V("physical_trp") == false && Yes("comparison_info"))) result2 = Result("Create the TRP in ZPACK", "The tool passed inspection using the available comparison source, but no TRP exists in ZPACK.", "Inspection completed", "Create an MN", "TRPC", "DEFA", "Create an MN and send the tool to TRPC so the TRP can be created in ZPACK");
-        return result2;
+        if (noMnResult.Sloc == "0003" && Mode == "FULL" && V("trp") == false && (Yes("physical_trp") && Yes("physical_match") || V("physical_trp") == false && Yes("comparison_info"))) noMnResult = Result("Create the TRP in ZPACK", "The tool passed inspection using the available comparison source, but no TRP exists in ZPACK.", "Inspection completed", "Create an MN", "TRPC", "DEFA", "Create an MN and send the tool to TRPC so the TRP can be created in ZPACK");
+        return noMnResult;
     }
 
     bool KnownComponentOrPackaging => Mode == "LIGHT" && Yes("damaged") && Yes("packaging_damage_known") || Yes("packaging") && Yes("package_known") || Yes("incomplete") && Yes("component_12nc");

@@ -394,7 +394,6 @@ public sealed class AccessInspectionStore : IInspectionStore
             return DateTime.TryParseExact(parts[^1].Trim(), ["dd/MM/yyyy HH:mm:ss", "d/M/yyyy H:mm:ss", "dd/MM/yyyy HH:mm", "yyyy-MM-dd HH:mm:ss"], CultureInfo.InvariantCulture, DateTimeStyles.None, out var value) ? value : null;
         }
         var identifier = Convert.ToInt32(reader["ID"]);
-        var workspace = table;
         var inspector = Text("inspector");
         var started = Date("start") ?? DateTime.MinValue;
         var ended = Date("end");
@@ -409,7 +408,7 @@ public sealed class AccessInspectionStore : IInspectionStore
         // Toolkit minutes are stored as text, so an unparseable value becomes null rather than an
         // error.
         var time = int.TryParse(Text("total_time"), out var parsed) ? parsed : (int?)null;
-        return new InspectionRecord(identifier, workspace, inspector, started, ended, delivery, material, serial, plant, sloc, notes, snapshot, tag, time,
+        return new InspectionRecord(identifier, table, inspector, started, ended, delivery, material, serial, plant, sloc, notes, snapshot, tag, time,
             table == "Toolkits" ? Text("maintenance_plant") : "");
     }
 

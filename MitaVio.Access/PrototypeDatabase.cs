@@ -112,7 +112,7 @@ public sealed class PrototypeDatabase
         }
         // Opening once through the normal path also checks the marker, so a backend that was
         // validated but never prepared fails here.
-        using (var probe = setup.Open(true)) return setup;
+        using (setup.Open(true)) return setup;
     }
 
     private static bool HasTable(OleDbConnection connection, string name)
@@ -317,9 +317,8 @@ public sealed class PrototypeDatabase
             using (var connection = new OleDbConnection(ConnectionString(temporary)))
             {
                 connection.Open();
-                var embeddedSchema = typeof(PrototypeDatabase).Assembly;
-                using (var stream = embeddedSchema.GetManifestResourceStream(
-                    embeddedSchema.GetManifestResourceNames().Single(n => n.EndsWith("Schema.json", StringComparison.OrdinalIgnoreCase))))
+                using (var stream = embedded.GetManifestResourceStream(
+                    embedded.GetManifestResourceNames().Single(n => n.EndsWith("Schema.json", StringComparison.OrdinalIgnoreCase))))
                 using (var schema = JsonDocument.Parse(stream))
                 {
                     var copied = new[] { "Inspectors", "Plants", "Slocs", "Field service returns", "Toolkits", "Vendor returns",

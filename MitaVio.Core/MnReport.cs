@@ -68,9 +68,8 @@ public sealed class MnReport
         var report = JsonSerializer.Deserialize<MnReport>(node) ?? throw new InvalidOperationException("MN report could not be read.");
         foreach (var section in report.Sections)
         {
-            var s = section;
             // Older reports stored TUV Reject; show it as CERT/CAL Reject.
-            s.OtherIssueTypes = s.OtherIssueTypes.Select(t => t == "TUV Reject" ? "CERT/CAL Reject" : t).Distinct().ToList();
+            section.OtherIssueTypes = section.OtherIssueTypes.Select(t => t == "TUV Reject" ? "CERT/CAL Reject" : t).Distinct().ToList();
             section.ImportLegacySummary();
         }
         return report;
